@@ -1,0 +1,12 @@
+using System;
+
+namespace CYMEVEL.Data.Xpo
+{
+    public class XpoNoSequenceAttribute: Attribute
+    {
+        public XpoNoSequenceAttribute()
+        {
+
+        }
+    }
+}
