@@ -113,7 +113,7 @@ namespace CYMEVEL.Data.Xpo
                     string driverString = obj.GetType().Name.Replace("ConnectionProvider", "");
                     foreach (DBProvider provider in Enum.GetValues(typeof(DBProvider)))
                     {
-                        if (provider.ToString().ToLower().Contains(driverString.ToLower()))
+                        if (provider.ToString().Replace("_", "").ToLower().Contains(driverString.ToLower()))
                         {
                             dbprovider = provider;
                             break;
