@@ -38,6 +38,7 @@ namespace CYMEVEL.Data.Xpo
         {
             var dbProvider = m_connection.GetDBProvider();
 
+            bool execute = sqlList == null;
             if (sqlList == null) sqlList = new List<string>();
             string sql = "";
 
@@ -56,6 +57,17 @@ namespace CYMEVEL.Data.Xpo
             {
                 sql = "CREATE ROLE " + QuoteIdentifier(dbUserName, dbProvider) + " WITH LOGIN PASSWORD '" + EscapeLiteral(dbPassword, dbProvider) + "'";
                 sqlList.Add(sql);
+            }
+            if (execute)
+            {
+                foreach (var s in sqlList)
+                {
+                    using (IDbCommand command = m_connection.CreateCommand())
+                    {
+                        command.CommandText = s;
+                        command.ExecuteNonQuery();
+                    }
+                }
             }
         }
         public string CreateNewDatabase(string dbName, string dbUserName = null, string dbPassword = null, bool returnSql = false)
