@@ -7,7 +7,7 @@ DB_PASSWORD="${CYMEVEL_DB_PASSWORD:-cymevel}"
 DB_NAME="${CYMEVEL_DB_NAME:-cymevel_test}"
 
 missing=""
-command -v pg_ctlcluster >/dev/null || missing="$missing postgresql"
+compgen -G "/usr/lib/postgresql/*/bin/postgres" >/dev/null || missing="$missing postgresql"
 command -v mariadbd >/dev/null || missing="$missing mariadb-server"
 if [ -n "$missing" ]; then
     apt-get update -qq

@@ -79,6 +79,9 @@ namespace CYMEVEL.Data.Xpo.Tests
             return result;
         }
 
+        /// <summary>
+        /// Drop the tables a test made, then dispose the connection
+        /// </summary>
         public static void Drop(XpoThreadSafeConnection conn, params string[] tableNames)
         {
             IDbConnection native = conn.GetDbConnection();
