@@ -32,9 +32,15 @@ namespace CYMEVEL.Data.Xpo.Tests
             }
             finally
             {
-                conn.Session.ExecuteNonQuery("DROP SEQUENCE IF EXISTS seq_extra");
-                conn.DropSequences();
-                Db.Drop(conn, "SeqCustomer", "SeqOrder", "SeqNote", "AutoItem");
+                try
+                {
+                    conn.Session.ExecuteNonQuery("DROP SEQUENCE IF EXISTS seq_extra");
+                    conn.DropSequences();
+                }
+                finally
+                {
+                    Db.Drop(conn, "SeqCustomer", "SeqOrder", "SeqNote", "AutoItem");
+                }
             }
         }
     }
