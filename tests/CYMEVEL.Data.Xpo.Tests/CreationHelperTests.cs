@@ -47,6 +47,11 @@ namespace CYMEVEL.Data.Xpo.Tests
 
                 helper.CreateNewLogin(login, "pw");
                 Assert.True(conn.TestUser(login));
+                string loginDatabase = provider == DBProvider.POSTGRE_SQL ? database : "information_schema";
+                using (IDbConnection own = XpoConnectionBuilder.GetDbConnection(XpoConnectionStringBuilder.Build(provider, Db.Setting("HOST", "localhost"), login, "pw", loginDatabase) + ";Pooling=false"))
+                {
+                    Assert.Equal(ConnectionState.Open, own.State);
+                }
                 List<string> sqlList = new List<string>();
                 helper.CreateNewLogin(listed, "pw", null, sqlList);
                 Assert.Single(sqlList);

@@ -46,6 +46,7 @@ namespace CYMEVEL.Data.Xpo
             {
                 if (String.IsNullOrEmpty(hostName)) hostName = "localhost";
                 sql = "CREATE USER '" + EscapeLiteral(dbUserName, dbProvider) + "'@'" + EscapeLiteral(hostName, dbProvider) + "'";
+                if (!String.IsNullOrEmpty(dbPassword)) sql += " IDENTIFIED BY '" + EscapeLiteral(dbPassword, dbProvider) + "'";
                 sqlList.Add(sql);
             }
             else if (dbProvider == DBProvider.MS_SQL_SERVER)
