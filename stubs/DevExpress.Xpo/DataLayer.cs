@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo.DB;
 using DevExpress.Xpo.DB.Helpers;
@@ -84,6 +85,32 @@ namespace DevExpress.Xpo
         public void Dispose()
         {
             m_store.Dispose();
+        }
+
+        internal void BeginTransaction()
+        {
+            Monitor.Enter(m_lock);
+            try
+            {
+                m_store.BeginTransaction();
+            }
+            catch
+            {
+                Monitor.Exit(m_lock);
+                throw;
+            }
+        }
+
+        internal void EndTransaction(bool commit)
+        {
+            try
+            {
+                m_store.EndTransaction(commit);
+            }
+            finally
+            {
+                Monitor.Exit(m_lock);
+            }
         }
 
         internal T Run<T>(Func<DataStoreBase, T> call)

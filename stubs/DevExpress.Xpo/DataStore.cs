@@ -208,25 +208,55 @@ namespace DevExpress.Xpo.DB.Helpers
             return ConvertValue(value, member == null ? typeof(int) : member.StorageType);
         }
 
+        internal void BeginTransaction()
+        {
+            m_transaction = m_connection.BeginTransaction();
+        }
+
+        internal void EndTransaction(bool commit)
+        {
+            using (IDbTransaction transaction = m_transaction)
+            {
+                m_transaction = null;
+                if (commit)
+                {
+                    transaction.Commit();
+                }
+                else
+                {
+                    transaction.Rollback();
+                }
+            }
+        }
+
         /// <summary>
-        /// Insert new objects and update loaded ones by their key, all in one transaction
+        /// Insert new objects and update loaded ones by their key, all in one transaction: the open one, or one of their own
         /// </summary>
         internal void Save(IEnumerable<XPBaseObject> objects)
         {
-            using (m_transaction = m_connection.BeginTransaction())
+            bool own = m_transaction == null;
+            if (own)
             {
-                try
+                BeginTransaction();
+            }
+            try
+            {
+                foreach (XPBaseObject obj in objects)
                 {
-                    foreach (XPBaseObject obj in objects)
-                    {
-                        Write(obj);
-                    }
-                    m_transaction.Commit();
+                    Write(obj);
                 }
-                finally
+            }
+            catch
+            {
+                if (own)
                 {
-                    m_transaction = null;
+                    EndTransaction(false);
                 }
+                throw;
+            }
+            if (own)
+            {
+                EndTransaction(true);
             }
         }
 

@@ -64,6 +64,25 @@ namespace DevExpress.Xpo
             return Layer.Run(store => store.Evaluate(classInfo, expression, criteria));
         }
 
+        /// <summary>
+        /// Begin a database transaction that the SQL and saves of this thread run in until it is committed or rolled back;
+        /// the data layer serves no other thread meanwhile
+        /// </summary>
+        public void ExplicitBeginTransaction()
+        {
+            Layer.BeginTransaction();
+        }
+
+        public void ExplicitCommitTransaction()
+        {
+            Layer.EndTransaction(true);
+        }
+
+        public void ExplicitRollbackTransaction()
+        {
+            Layer.EndTransaction(false);
+        }
+
         public virtual void DropChanges()
         {
         }
@@ -92,7 +111,7 @@ namespace DevExpress.Xpo
     }
 
     /// <summary>
-    /// A session whose saved objects are written together, in one transaction, by CommitChanges
+    /// A session whose saved objects are written together by CommitChanges: in one transaction, or in the explicit one
     /// </summary>
     public class UnitOfWork : Session
     {
