@@ -141,6 +141,10 @@ namespace CYMEVEL.Data.Xpo.Tests
                 Assert.Equal(-1, result.Errors.Last().RowIndex);
                 DataRow row = Assert.Single(Select(conn, table).Rows.Cast<DataRow>());
                 Assert.Equal("a", row[1]);
+
+                result = importer.ImportTable(duplicateKey, new ImportSettings { ErrorMode = ImportErrorMode.ROLLBACK });
+                Assert.True(result.Aborted);
+                Assert.Equal("a", Assert.Single(Select(conn, table).Rows.Cast<DataRow>())[1]);
             }
             finally
             {

@@ -109,23 +109,25 @@ namespace CYMEVEL.Data.Xpo
                 nameMapping = true;
             }
 
-            if (settings.ImportMode == ImportMode.FULL)
-            {
-                string sqlFL = "TRUNCATE TABLE " + dbConn.EscapeName(tableName);
-                m_connection.Session.ExecuteScalar(sqlFL);
-            }
-
-
             int rowIndex = 0;
             DevExpress.Xpo.Session session = m_connection.Session;
             ImportResult importResult = new ImportResult();
             bool committed = false;
 
-            if (settings.ErrorMode == ImportErrorMode.ABORT)
+            if (settings.ErrorMode == ImportErrorMode.ABORT || settings.ErrorMode == ImportErrorMode.ROLLBACK)
+            {
                 session = new UnitOfWork(session.DataLayer) ;
+                session.ExplicitBeginTransaction();
+            }
 
             try
             {
+                if (settings.ImportMode == ImportMode.FULL)
+                {
+                    string sqlFL = (session is UnitOfWork ? "DELETE FROM " : "TRUNCATE TABLE ") + dbConn.EscapeName(tableName);
+                    session.ExecuteScalar(sqlFL);
+                }
+
                 foreach (DataRow row in table.Rows)
                 {
                     bool rowModifed = false; XpoDataTableObject xObj = null;
@@ -265,7 +267,10 @@ namespace CYMEVEL.Data.Xpo
                     rowIndex++;
                 }
                 if (session is UnitOfWork)
+                {
                     ((UnitOfWork)session).CommitChanges();
+                    session.ExplicitCommitTransaction();
+                }
 
                 committed = true;
             }
@@ -285,7 +290,10 @@ namespace CYMEVEL.Data.Xpo
                     try
                     {
                         if (session is UnitOfWork)
+                        {
                             session.DropChanges();
+                            session.ExplicitRollbackTransaction();
+                        }
                     }
                     catch (Exception) { }
                 }
