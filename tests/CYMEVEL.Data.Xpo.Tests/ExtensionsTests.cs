@@ -24,6 +24,8 @@ namespace CYMEVEL.Data.Xpo.Tests
             Assert.Equal("ID", parts.KeyProperty.Name);
             Assert.False(parts.KeyProperty.IsAutoGenerate);
             Assert.True(dictionary.AddClass(prototype, true, tableName: "Parts2").KeyProperty.IsAutoGenerate);
+            prototype.ExtendedProperties["AutoGenerateKey"] = true;
+            Assert.True(dictionary.AddClass(prototype, tableName: "Parts3").KeyProperty.IsAutoGenerate);
             Dictionary<string, int> sizes = dictionary.GetStringColumnSizes();
             Assert.Equal(new[] { 20, 5, 100 }, new[] { sizes["Parts.Name"], sizes["parts.code"], sizes["Parts.Remark"] });
             Assert.False(sizes.ContainsKey("Parts.Note"));

@@ -34,7 +34,7 @@ namespace CYMEVEL.Data.Xpo
                 throw new System.ArgumentException("prototype::tablename is empty");
             }
 
-            if (protoType.Columns.Contains("AutoGenerateKey"))
+            if (protoType.ExtendedProperties.ContainsKey("AutoGenerateKey"))
             {
                 autoGenerateKey = (bool)protoType.ExtendedProperties["AutoGenerateKey"];
             }
