@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -69,10 +70,12 @@ namespace CYMEVEL.Data.Xpo.Tests
             }
         }
 
-        [Fact]
-        public void CreatesMissingSequencesWithTheirStartOnMariaDB()
+        [Theory]
+        [InlineData(DBProvider.POSTGRE_SQL)]
+        [InlineData(DBProvider.MY_SQL)]
+        public void CreatesMissingSequencesWithTheirStart(DBProvider provider)
         {
-            using (IDbConnection conn = XpoConnectionBuilder.GetDbConnection(Db.ConnectionString(DBProvider.MY_SQL)))
+            using (IDbConnection conn = XpoConnectionBuilder.GetDbConnection(Db.ConnectionString(provider)))
             {
                 XpoDatabaseCreationHelper helper = new XpoDatabaseCreationHelper(conn);
                 try
@@ -80,8 +83,9 @@ namespace CYMEVEL.Data.Xpo.Tests
                     helper.CreateSequences(new List<string> { "helper_a(5)", "helper_b" });
                     helper.CreateSequences(new List<string> { "helper_a(9)" });
                     Assert.Equal(new[] { "helper_a", "helper_b" }, conn.GetSequenceNames().OrderBy(i => i).ToArray());
-                    Assert.Equal("5", Db.Strings(conn, "SELECT NEXTVAL(helper_a)").Single());
-                    Assert.Equal("1", Db.Strings(conn, "SELECT NEXTVAL(helper_b)").Single());
+                    string nextValue = provider == DBProvider.POSTGRE_SQL ? "SELECT nextval('{0}')" : "SELECT NEXTVAL({0})";
+                    Assert.Equal("5", Db.Strings(conn, String.Format(nextValue, "helper_a")).Single());
+                    Assert.Equal("1", Db.Strings(conn, String.Format(nextValue, "helper_b")).Single());
                 }
                 finally
                 {

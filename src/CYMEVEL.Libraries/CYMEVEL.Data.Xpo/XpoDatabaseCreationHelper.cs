@@ -150,7 +150,7 @@ namespace CYMEVEL.Data.Xpo
                 }
                 if (!seqNames.Contains(seqName, StringComparer.CurrentCultureIgnoreCase))
                 {
-                    if (String.Compare(connName, "MySqlConnection") == 0)
+                    if (String.Compare(connName, "MySqlConnection") == 0 || String.Compare(connName, "NpgsqlConnection") == 0)
                         sqlList.Add(String.Format("CREATE SEQUENCE IF NOT EXISTS {0} START WITH {1} INCREMENT BY 1", seqName, start));
                     else if (String.Compare(connName, "SqlConnection") == 0)
                         sqlList.Add(String.Format("CREATE SEQUENCE {0} AS bigint START WITH {1} INCREMENT BY 1 NO CACHE NO CYCLE", seqName, start));
