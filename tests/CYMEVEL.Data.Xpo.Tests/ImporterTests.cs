@@ -132,7 +132,7 @@ namespace CYMEVEL.Data.Xpo.Tests
             try
             {
                 XpoDataTableImporter importer = new XpoDataTableImporter(conn);
-                importer.ImportTable(Db.Rows(table, new object[] { 1, "a", 1m }), new ImportSettings());
+                importer.ImportTable(Db.Rows(table, new object[] { 1, "a", 1m }), new ImportSettings { ErrorMode = ImportErrorMode.ROLLBACK });
                 DataTable duplicateKey = Db.Rows(table, new object[] { 1, "changed", 1m }, new object[] { 2, "b", 2m });
                 duplicateKey.PrimaryKey = null;
                 duplicateKey.Rows.Add(2, "again", 2m);
