@@ -130,7 +130,7 @@ namespace CYMEVEL.Data.Xpo
 
                 foreach (DataRow row in table.Rows)
                 {
-                    bool rowModifed = false; XpoDataTableObject xObj = null;
+                    bool rowModified = false; XpoDataTableObject xObj = null;
                 
                     if (settings.ImportMode == ImportMode.KEEP_VALUES)
                     {
@@ -178,18 +178,18 @@ namespace CYMEVEL.Data.Xpo
                                     }
                                     if ((existingValue == null && value != null) || existingValue != null && !existingValue.Equals(value))
                                     {
-                                        rowModifed = true;
+                                        rowModified = true;
                                         break;
                                     }
                                 }
                             }
                         }
                         else
-                            rowModifed = true;
+                            rowModified = true;
                     }
                     else
-                        rowModifed = true;
-                    if (rowModifed)
+                        rowModified = true;
+                    if (rowModified)
                     {
                         try
                         {

@@ -43,7 +43,7 @@ namespace CYMEVEL.Data.Xpo
             XPClassInfo newClass = dic.CreateClass(baseType, tableName);
 
             string primaryKey = null;
-            List<String> mulitplePriamryKeys = new List<String>();
+            List<String> multiplePrimaryKeys = new List<String>();
             if (protoType.PrimaryKey != null)
             {
                 if (protoType.PrimaryKey.Length == 1)
@@ -54,11 +54,11 @@ namespace CYMEVEL.Data.Xpo
                 {
                     foreach (DataColumn column in protoType.PrimaryKey)
                     {
-                        mulitplePriamryKeys.Add(column.ColumnName);
+                        multiplePrimaryKeys.Add(column.ColumnName);
                     }
                 }
             }
-            if (mulitplePriamryKeys.Count > 0)
+            if (multiplePrimaryKeys.Count > 0)
             {
                 throw new ArgumentException("Multiple column primary key is not supported right now");
             }

@@ -276,12 +276,12 @@ namespace CYMEVEL.Data.Xpo
             {
                 foreach (var sequence in addSequences)
                 {
-                    System.Data.DataRow[] rware = new System.Data.DataRow[0];
+                    System.Data.DataRow[] matchingRows = new System.Data.DataRow[0];
                     if (sequences.Rows.Count > 0)
                     {
-                        rware = sequences.Select(sequences.Columns[0].ColumnName + " = '" + sequence.ToString() + "'");
+                        matchingRows = sequences.Select(sequences.Columns[0].ColumnName + " = '" + sequence.ToString() + "'");
                     }
-                    if (rware.Length == 0)
+                    if (matchingRows.Length == 0)
                     {
                         // nicht vorhanden
                         string sql = SQLBuilder.CreateSequenceSQL(provider, sequence.ToString());
@@ -348,12 +348,12 @@ namespace CYMEVEL.Data.Xpo
 
             foreach (var key in sequencesCol)
             {
-                System.Data.DataRow[] rware = new System.Data.DataRow[0];
+                System.Data.DataRow[] matchingRows = new System.Data.DataRow[0];
                 if (sequences.Rows.Count > 0)
                 {
-                    rware = sequences.Select(sequences.Columns[0].ColumnName + " = '" + key.ToString() + "'");
+                    matchingRows = sequences.Select(sequences.Columns[0].ColumnName + " = '" + key.ToString() + "'");
                 }
-                if (rware.Length > 0)
+                if (matchingRows.Length > 0)
                 {
                     // vorhanden
                     if (sequencesToDrop == null || sequencesToDrop.Contains(key, StringComparer.CurrentCultureIgnoreCase))
@@ -434,10 +434,10 @@ namespace CYMEVEL.Data.Xpo
                     {
                         for (int i = 0; i < row.Values.Length; i++)
                         {
-                            string m_rare = "Column" + i.ToString();
-                            if (!result.Columns.Contains(m_rare))
+                            string columnName = "Column" + i.ToString();
+                            if (!result.Columns.Contains(columnName))
                             {
-                                result.Columns.Add(m_rare, dataType);
+                                result.Columns.Add(columnName, dataType);
                             }
                         }
                         result.Rows.Add(row.Values);
