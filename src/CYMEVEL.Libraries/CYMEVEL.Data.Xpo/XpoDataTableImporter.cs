@@ -40,7 +40,7 @@ namespace CYMEVEL.Data.Xpo
             XPClassInfo classInfo = m_connection.DataTableClasses.ContainsKey(tableName) ? m_connection.DataTableClasses[tableName] : null;
             var dbConn = m_connection.GetDbConnection(false);
 
-            var existenceFlagUpdatable = !String.IsNullOrEmpty(settings.UpdateDateFieldName) && table.Columns.Contains(settings.UpdateDateFieldName);
+            var updateDateUpdatable = !String.IsNullOrEmpty(settings.UpdateDateFieldName) && table.Columns.Contains(settings.UpdateDateFieldName);
             var updateFlagUpdatable = !String.IsNullOrEmpty(settings.UpdateFlagFieldName) && table.Columns.Contains(settings.UpdateFlagFieldName);
             Dictionary<string, string> colDataReaderIndex = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
             Dictionary<string, Type> xpColType = new Dictionary<string, Type>(StringComparer.CurrentCultureIgnoreCase);
@@ -243,7 +243,7 @@ namespace CYMEVEL.Data.Xpo
 
                             if (updateFlagUpdatable)
                                 xObj.SetMemberValue(settings.UpdateFlagFieldName, isUpdate);
-                            if (existenceFlagUpdatable)
+                            if (updateDateUpdatable)
                                 xObj.SetMemberValue(settings.UpdateDateFieldName, DateTime.Now);
 
                             xObj.Save();
