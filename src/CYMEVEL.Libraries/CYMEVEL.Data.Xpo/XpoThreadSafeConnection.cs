@@ -74,7 +74,6 @@ namespace CYMEVEL.Data.Xpo
                     m_dataTableClasses[protoType.TableName] = newClass;
                 }
             }
-            var charFieldColSizeDictTmp = m_classDic.GetStringColumnSizes();
 
            XPClassInfo[] classes = new XPClassInfo[m_classDic.Classes.Count + 1];
            m_classDic.Classes.CopyTo(classes, 0);
@@ -315,7 +314,7 @@ namespace CYMEVEL.Data.Xpo
                                 ret = m_session.Evaluate(key.ClassType,
                                         DevExpress.Data.Filtering.CriteriaOperator.Parse("Max(" + keyField + ")"), DevExpress.Data.Filtering.CriteriaOperator.Parse("True")); 
                                                                 }
-                                catch (Exception eA)
+                                catch (Exception)
                                 {
 
                                 }
@@ -325,7 +324,7 @@ namespace CYMEVEL.Data.Xpo
                                 }
                         }
        
-                        string sql = SQLBuilder.CreateSequenceSQL(provider, key.SequenceName, startIndex == null ? (long?)null : startIndex.Value);
+                        string sql = SQLBuilder.CreateSequenceSQL(provider, key.SequenceName, startIndex);
                             if (!String.IsNullOrEmpty(sql))
                             {
                                 this.Session.ExecuteNonQuery(sql);
@@ -474,7 +473,7 @@ namespace CYMEVEL.Data.Xpo
                     result = System.Convert.ToInt32(obj);
                 }
             }
-            catch(Exception eA)
+            catch(Exception)
             {
                
             }
