@@ -18,7 +18,7 @@ namespace CYMEVEL.Data.Xpo
         /// Add a datatable prototype to an existing XPO dictionary
         /// </summary>
         /// <param name="autoGenerateKey">Sets xpo key id as auto generated</param>
-        /// <param name="fieldMappings">Allows to create clrs with differnet names than the underlying datatable</param>
+        /// <param name="fieldMappings">Allows to create clrs with different names than the underlying datatable</param>
         public static XPClassInfo AddClass(this XPDictionary dic, DataTable protoType, bool autoGenerateKey = false,
                 int? defaultStringSize = null,
                 Dictionary<string, string> fieldMappings = null,

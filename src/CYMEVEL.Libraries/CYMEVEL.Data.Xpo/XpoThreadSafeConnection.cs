@@ -30,7 +30,7 @@ namespace CYMEVEL.Data.Xpo
 
         #region CtorDtor
         /// <summary>
-        /// Create a new XpoThreadSafeConnection with schema sccess
+        /// Create a new XpoThreadSafeConnection with schema access
         /// </summary>
         /// <param name="collectCustomTables">At end of ctr search for remaining tables which are not mapped and create a xpclass schema on them</param>
         public XpoThreadSafeConnection(String connectionString=null,  System.Data.DataTable[] tablePrototypes = null,System.Type[] types = null, bool updateSchema = false, bool collectCustomTables=false, System.Data.IDbConnection connection=null)
